@@ -1,0 +1,28 @@
+using System.Diagnostics;
+using EVRALIX.Core;
+using Xunit;
+namespace EVRALIX.Tests;
+
+public class CoreTests
+{
+    [Theory]
+    [InlineData("node.example.cn", "Tokyo", "cn")]
+    [InlineData("a.example.com", "🇨🇳 上海 01", "cn")]
+    [InlineData("a.example.com", "China Telecom", "cn")]
+    [InlineData("a.example.com", "CNAME Chinatown", "")]
+    public void RegionSaysCnOnlyForChina(string host, string name, string region) => Assert.Equal(region, NodeLabel.Region(host, name));
+
+    [Fact]
+    public async Task CoreWithWrongHashIsRefusedAndNotStarted()
+    {
+        string core = Path.Combine(AppContext.BaseDirectory, "core", "sing-box.exe"), marker = Path.Combine(AppContext.BaseDirectory, "core", "started");
+        Directory.CreateDirectory(Path.GetDirectoryName(core)!);
+        File.WriteAllText(core, "#!/bin/sh\ntouch '" + marker + "'\n");
+        File.SetUnixFileMode(core, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var manager = new CoreManager();
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => manager.Start(NodeConfig.Parse("trojan://secret@a.example.com:443#A")));
+        Assert.Contains("sing-box", error.Message);
+        await Task.Delay(300);
+        Assert.False(manager.Running || File.Exists(marker));
+    }
+}
