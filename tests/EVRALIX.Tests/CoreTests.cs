@@ -25,4 +25,13 @@ public class CoreTests
         await Task.Delay(300);
         Assert.False(manager.Running || File.Exists(marker));
     }
+
+    [Fact]
+    public async Task AcceptanceWithoutAdapterFailsBeforeProbing()
+    {
+        var result = await Acceptance.Connected();
+        Assert.Equal(("FAIL", ClientUpdater.CurrentVersion, "InvalidOperationException", "Network probe failed"), (result["result"]!.ToString(), result["version"]!.ToString(), result["error_type"]!.ToString(), result["error"]!.ToString()));
+        // No DNS or HTTPS probe ran, so nothing was sent.
+        Assert.False(result.ContainsKey("dns_ok"));
+    }
 }
