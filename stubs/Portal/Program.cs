@@ -38,7 +38,7 @@ app.MapGet("/portal/api/v1/client-updates/", () =>
     // The newest package by the version in its name; the answer is computed from the file itself.
     var newest = Directory.GetFiles(folder, "EVRALIX-*.zip")
         .Select(path => (Path: path, Version: Version.TryParse(Path.GetFileNameWithoutExtension(path)["EVRALIX-".Length..], out var version) ? version : null))
-        .Where(package => package.Version != null).MaxBy(package => package.Version);
+        .Where(package => package.Version != null).OrderBy(package => package.Version).LastOrDefault();
     if (newest.Path == null) return Results.Json(new { available = false });
     using var input = File.OpenRead(newest.Path);
     return Results.Json(new

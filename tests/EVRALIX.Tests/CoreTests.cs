@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using EVRALIX.Core;
 using Xunit;
+// Serial, so the timed DNS samples are not slowed by the other tests.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 namespace EVRALIX.Tests;
 
 public class CoreTests

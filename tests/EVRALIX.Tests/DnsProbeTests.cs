@@ -47,18 +47,18 @@ public class DnsProbeTests
         int port = ((IPEndPoint)responder.Client.LocalEndPoint!).Port;
         var answering = Task.Run(async () =>
         {
-            // The first round is slowest and dropped; the others take about 300, 20 and 150 ms.
-            foreach (int delay in new[] { 400, 300, 20, 150 })
+            // The first round is slowest and dropped; the others take about 600, 0 and 300 ms.
+            foreach (int delay in new[] { 900, 600, 0, 300 })
             {
                 var query = await responder.ReceiveAsync();
-                if (delay == 400) await responder.SendAsync(new byte[] { 1, 2, 3 }, query.RemoteEndPoint);
+                if (delay == 900) await responder.SendAsync(new byte[] { 1, 2, 3 }, query.RemoteEndPoint);
                 await Task.Delay(delay);
                 await responder.SendAsync(Reply(query.Buffer), query.RemoteEndPoint);
             }
         });
         double median = await DnsProbe.Measure(port, Node);
         await answering;
-        Assert.InRange(median, 140, 290);
+        Assert.InRange(median, 290, 590);
     }
 
     [Fact]
