@@ -43,22 +43,25 @@ public class DnsProbeTests
     [Fact]
     public async Task MeasureSkipsStrayDataAndTakesMedianOfLastThree()
     {
+        // The test runner holds pool threads on a two-core machine; spare ones keep the timed
+        // replies from waiting for a thread.
+        ThreadPool.SetMinThreads(16, 16);
         using var responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         int port = ((IPEndPoint)responder.Client.LocalEndPoint!).Port;
         var answering = Task.Run(async () =>
         {
-            // The first round is slowest and dropped; the others take about 600, 0 and 300 ms.
-            foreach (int delay in new[] { 900, 600, 0, 300 })
+            // The first round is slowest and dropped; the others take about 800, 0 and 400 ms.
+            foreach (int delay in new[] { 1200, 800, 0, 400 })
             {
                 var query = await responder.ReceiveAsync();
-                if (delay == 900) await responder.SendAsync(new byte[] { 1, 2, 3 }, query.RemoteEndPoint);
+                if (delay == 1200) await responder.SendAsync(new byte[] { 1, 2, 3 }, query.RemoteEndPoint);
                 await Task.Delay(delay);
                 await responder.SendAsync(Reply(query.Buffer), query.RemoteEndPoint);
             }
         });
         double median = await DnsProbe.Measure(port, Node);
         await answering;
-        Assert.InRange(median, 290, 590);
+        Assert.InRange(median, 390, 790);
     }
 
     [Fact]
