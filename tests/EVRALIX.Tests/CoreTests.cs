@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using EVRALIX.Core;
 using Xunit;
 // Serial, so the timed DNS samples are not slowed by the other tests.
@@ -23,8 +22,7 @@ public class CoreTests
         File.SetUnixFileMode(core, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var manager = new CoreManager();
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => manager.Start(NodeConfig.Parse("trojan://secret@a.example.com:443#A")));
-        Assert.Contains("sing-box", error.Message);
-        await Task.Delay(300);
+        Assert.Equal("sing-box 核心文件缺失或已被修改，请重新安装客户端", error.Message);
         Assert.False(manager.Running || File.Exists(marker));
     }
 
