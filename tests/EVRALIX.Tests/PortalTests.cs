@@ -73,7 +73,7 @@ public class PortalTests(Portal portal) : IClassFixture<Portal>
         // A folder where a file goes makes that copy fail; subfolders are copied after the top level.
         Directory.CreateDirectory(Path.Combine(target, "plugins", "blocked.dll"));
         string job = Path.Combine(Path.GetDirectoryName(zip)!, "job.json");
-        File.WriteAllText(job, JsonSerializer.Serialize(new ClientUpdater.InstallJob(target, zip, Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(zip))), new FileInfo(zip).Length, Exited())));
+        File.WriteAllText(job, JsonSerializer.Serialize(new ClientUpdater.InstallJob(target, zip, UpdatePackageTests.Hash(zip), new FileInfo(zip).Length, Exited())));
         ClientUpdater.Apply(job);
         Assert.StartsWith("更新失败", File.ReadAllText(Path.Combine(Path.GetDirectoryName(job)!, "result.txt")));
         Assert.Equal(("old", "old", false), (File.ReadAllText(Path.Combine(target, "EVRALIX.exe")), File.ReadAllText(Path.Combine(target, "core", "sing-box.exe")), File.Exists(Path.Combine(target, "added.dll"))));

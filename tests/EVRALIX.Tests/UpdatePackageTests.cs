@@ -14,7 +14,7 @@ public class UpdatePackageTests
                 using (var writer = new StreamWriter(archive.CreateEntry(name).Open())) writer.Write(name);
         return path;
     }
-    private static string Hash(string file) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file)));
+    public static string Hash(string file) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file)));
     private static readonly string Folder = Directory.CreateTempSubdirectory().FullName;
 
     [Theory]
