@@ -75,6 +75,7 @@ public sealed class ClientUpdater
         }
         catch
         {
+            jobFile = null;
             if (folder != null) try { Directory.Delete(folder, true); } catch { }
             return "自动更新暂未完成，下次打开会重试；当前版本可继续使用。";
         }
