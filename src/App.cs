@@ -1,12 +1,8 @@
 using System;
 using System.IO;
-using System.Net.Http.Headers;
-using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading;
 using System.Windows;
-using EVRALIX.Core;
 namespace EVRALIX;
 
 public partial class App : Application
