@@ -52,7 +52,7 @@ public static class Acceptance
             // CHECK_REQUIRED.
             result["result"] = data.Length == 2_097_152 && rx > 1_048_576 && tx > 262_144 && dns.Length > 0 && fields.ContainsKey("ip") ? "PASS" : "CHECK_REQUIRED";
         }
-        catch (Exception exception) { result["error_type"] = exception.GetType().Name; result["error"] = exception is TaskCanceledException ? "Network probe timed out" : exception is System.Net.Http.HttpRequestException ? "HTTPS or transfer probe failed" : "Network probe failed"; }
+        catch (Exception exception) { result["error_type"] = exception.GetType().Name; result["error"] = exception is TaskCanceledException ? "Network probe timed out" : exception is HttpRequestException ? "HTTPS or transfer probe failed" : "Network probe failed"; }
         return result;
     }
 }

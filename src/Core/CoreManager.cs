@@ -103,7 +103,7 @@ public sealed class Api : IDisposable
         catch { throw new InvalidOperationException("服务器暂时无法访问，请稍后重试（" + (int)response.StatusCode + "）"); }
         // An authenticated 401 clears Token so later calls go out with an empty bearer value until
         // it is set again.
-        if (!response.IsSuccessStatusCode) { if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized && !anonymous) Token = ""; throw new InvalidOperationException(json["error"]?.ToString() ?? "请求失败"); }
+        if (!response.IsSuccessStatusCode) { if (response.StatusCode == HttpStatusCode.Unauthorized && !anonymous) Token = ""; throw new InvalidOperationException(json["error"]?.ToString() ?? "请求失败"); }
         return json;
     }
     public void Dispose() => http.Dispose();
