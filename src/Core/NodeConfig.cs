@@ -22,7 +22,7 @@ public static class NodeConfig
     /// <summary>
     /// Accepts URL-safe Base64 with or without padding; a 6-character input is padded to 8.
     /// </summary>
-    private static string Base(string s)
+    private static string FromBase64(string s)
     {
         s = s.Replace('-', '+').Replace('_', '/');
         return Encoding.UTF8.GetString(Convert.FromBase64String(s.PadRight((s.Length + 3) / 4 * 4, '=')));
@@ -46,7 +46,7 @@ public static class NodeConfig
         {
             // VMess links carry a Base64 JSON body; a missing or non-numeric port makes int.Parse
             // throw.
-            var v = JsonNode.Parse(Base(link[8..]))!.AsObject();
+            var v = JsonNode.Parse(FromBase64(link[8..]))!.AsObject();
             protocol = "vmess"; host = Str(v["add"]); port = int.Parse(Str(v["port"])); name = Str(v["ps"]); secret = Str(v["id"]);
             // The VMess "path" field fills both path and serviceName, so it serves ws, httpupgrade
             // and grpc alike.
@@ -57,9 +57,9 @@ public static class NodeConfig
         }
         else
         {
-            // 公开 SS 订阅常将 methodpassword、服务器和端口 Base64 后再放入 ss:// URI。
+            // 公开 SS 订阅常将 method:password、服务器和端口 Base64 后再放入 ss:// URI。
             if (link.StartsWith("ss://") && !link.Split('#')[0].Contains('@'))
-                link = "ss://" + Base(link[5..].Split('#')[0]) + (link.Contains('#') ? "#" + link.Split('#')[1] : "");
+                link = "ss://" + FromBase64(link[5..].Split('#')[0]) + (link.Contains('#') ? "#" + link.Split('#')[1] : "");
             // A URI without an explicit port reports -1, which is replaced by 443; brackets are
             // stripped so IPv6 hosts are stored bare.
             var u = new Uri(link); protocol = u.Scheme; host = u.IdnHost.Trim('[', ']'); port = u.Port is >= 0 ? u.Port : 443; name = Decode(u.Fragment.TrimStart('#')); secret = Decode(u.UserInfo);
@@ -84,7 +84,7 @@ public static class NodeConfig
         {
             if (q.ContainsKey("plugin")) throw new FormatException("暂不支持 Shadowsocks 插件线路");
             // Userinfo without a colon is taken as Base64 of method:password.
-            if (!secret.Contains(':')) secret = Base(secret);
+            if (!secret.Contains(':')) secret = FromBase64(secret);
             // Splitting at the first colon only lets the password itself contain colons.
             var auth = secret.Split(':', 2);
             if (auth.Length != 2) throw new FormatException("线路凭据无效");
